@@ -95,8 +95,8 @@ namespace Communication
         }
 
         /// <summary>
-        /// Replaces targetFile with the next length-prefixed file body; stops once at least length
-        /// bytes arrived or the connection ends.
+        /// Replaces targetFile with the next length-prefixed file body; stops once length bytes
+        /// arrived or the connection ends.
         /// </summary>
         public void ReadFile(string targetFile)
         {
@@ -111,8 +111,8 @@ namespace Communication
 
             using (var fs = File.Open(targetFile, FileMode.OpenOrCreate))
             {
-                Int32 receivedLength = _socket.Receive(receivedBytes);
                 int total = 0;
+                Int32 receivedLength = length > 0 ? _socket.Receive(receivedBytes, 0, Math.Min(length - total, ONE_M), SocketFlags.None) : 0;
                 while (receivedLength > 0)
                 {
                     fs.Write(receivedBytes, 0, receivedLength);
@@ -124,15 +124,15 @@ namespace Communication
                         Log("已接收到客户端数据{0}", total);
                     }
 
-                    // A receive can run past length, in which case bytes after the file are
-                    // written into it as well.
+                    // No receive asks for more than the bytes still owed, so the bytes after the
+                    // file stay on the socket.
                     if (total >= length)
                     {
                         Log("共接收到客户端数据{0}", total);
                         break;
                     }
 
-                    receivedLength = _socket.Receive(receivedBytes);
+                    receivedLength = _socket.Receive(receivedBytes, 0, Math.Min(length - total, ONE_M), SocketFlags.None);
                 }
             }
         }

@@ -184,5 +184,29 @@ namespace Communication.Tests
             int length = SocketBase.ONE_M + 12345;
             Assert.Equal((length, length), progress.Last());
         }
+
+        [Fact]
+        public async Task ReadFileStopsAtTheFilesLengthSoWhatFollowsStillReads()
+        {
+            var (client, server) = Connection();
+            string source = TempFile("source", 300000, 4);
+            string empty = TempFile("empty", 0, 5);
+            var sent = Task.Run(() =>
+            {
+                client.WriteFile(source, null);
+                client.WriteString("after the file");
+                client.WriteFile(empty, null);
+                client.WriteString("after the empty file");
+            });
+
+            string target = Path.Combine(_dir, "target");
+            server.ReadFile(target);
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
+            Assert.Equal("after the file", server.ReadString());
+            server.ReadFile(target);
+            Assert.Empty(File.ReadAllBytes(target));
+            Assert.Equal("after the empty file", server.ReadString());
+            await sent.WaitAsync(TimeSpan.FromSeconds(10));
+        }
     }
 }
