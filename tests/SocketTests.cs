@@ -172,7 +172,8 @@ namespace Communication.Tests
         public async Task FileLongerThanOneChunkReplacesALongerTarget()
         {
             var (client, server) = Connection();
-            string source = TempFile("source", SocketBase.ONE_M + 12345, 2);
+            int length = SocketBase.ONE_M + 12345;
+            string source = TempFile("source", length, 2);
             string target = TempFile("target", SocketBase.ONE_M * 2, 3);
             var progress = new ConcurrentQueue<(int total, int current)>();
 
@@ -181,7 +182,6 @@ namespace Communication.Tests
             await sent.WaitAsync(TimeSpan.FromSeconds(10));
 
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
-            int length = SocketBase.ONE_M + 12345;
             Assert.Equal((length, length), progress.Last());
         }
 
