@@ -50,13 +50,22 @@ namespace Communication
         }
 
         /// <summary>
-        /// A single Receive may return fewer than four bytes; any missing bytes stay zero in the
-        /// result.
+        /// Receives until all four bytes arrived; if the peer closes early, any missing bytes stay
+        /// zero in the result.
         /// </summary>
         public int ReadInt()
         {
             var lengthBytes = new byte[4];
-            _socket.Receive(lengthBytes, 0, lengthBytes.Length, SocketFlags.None);
+            int total = 0;
+            while (total < lengthBytes.Length)
+            {
+                int received = _socket.Receive(lengthBytes, total, lengthBytes.Length - total, SocketFlags.None);
+                if (received <= 0)
+                {
+                    break;
+                }
+                total += received;
+            }
             return BitConverter.ToInt32(lengthBytes, 0);
         }
 

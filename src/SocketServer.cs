@@ -43,8 +43,8 @@ namespace Communication
             {
                 try
                 {
-                    // Exceptions here, including the one from closing the listener in Dispose, are
-                    // silently ignored and the loop rechecks _isQuit.
+                    // Exceptions here are logged, but for the one from closing the listener in
+                    // Dispose, and the loop rechecks _isQuit.
                     Socket clientSocket = _socket.Accept();
                     clientSocket.ReceiveBufferSize = 65536;
                     if (newRequest != null)
@@ -71,8 +71,12 @@ namespace Communication
                         Log("处理代理为空");
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    if (!_isQuit)
+                    {
+                        Log(ex.ToString());
+                    }
                 }
             }
         }

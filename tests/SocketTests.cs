@@ -139,6 +139,12 @@ namespace Communication.Tests
             var (client, server) = Connection();
             client.WriteInt(Protocol.UPLOAD_FILE);
             Assert.Equal(Protocol.UPLOAD_FILE, server.ReadInt());
+
+            // A length whose four bytes arrive in two segments is still read whole.
+            var split = BitConverter.GetBytes(70000);
+            var sent = Task.Run(() => { client.Send(split, 0, 2); Thread.Sleep(200); client.Send(split, 2, 2); });
+            Assert.Equal(70000, server.ReadInt());
+            sent.Wait();
         }
 
         [Fact]
